@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+
+namespace StmParser_implementation______
+{
+    public class ExprStmFilter
+    {
+        public StmParser.ExprStm ExprStatement;
+
+        public bool IsNotExprStatement(StmParser.StmBase a)
+        {
+            bool res;
+            var q = a;
+            res = q != ExprStatement;
+            return res;
+        }
+    }
+}
+namespace StmParser
+{
+    public class StmOptimizer
+    {
+        public HashSet<string> NumVarNames;
+        public HashSet<string> StrVarNames;
+
+        public StmOptimizer(HashSet<string> _nvn, HashSet<string> _svn)
+        {
+            NumVarNames = _nvn;
+            StrVarNames = _svn;
+        }
+
+        public StmBase OptimizeStm(StmBase a)
+        {
+            StmBase res;
+            var q = a;
+            res = q.Optimize(NumVarNames, StrVarNames);
+            return res;
+        }
+    }
+}
+namespace StmParser
+{
+    public class FinalStmOptimizer
+    {
+        public HashSet<string> NumVarNames;
+        public HashSet<string> StrVarNames;
+        public HashSet<string> OwnedVarNames;
+
+        public FinalStmOptimizer(HashSet<string> _nvn, HashSet<string> _svn, HashSet<string> _ovn)
+        {
+            NumVarNames = _nvn;
+            StrVarNames = _svn;
+            OwnedVarNames = _ovn;
+        }
+
+        public StmBase FinalOptimizeStm(StmBase a)
+        {
+            StmBase res;
+            var q = a;
+            res = q.FinalOptimize(NumVarNames, StrVarNames, OwnedVarNames);
+            return res;
+        }
+    }
+}
