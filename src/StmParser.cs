@@ -56,7 +56,7 @@ namespace StmParser
             if (read_start_lbl_name.Contains("#")) main_path = read_start_lbl_name.Remove(read_start_lbl_name.IndexOf('#'));
             else main_path = read_start_lbl_name;
 
-            main_path = main_path.Remove(main_path.LastIndexOf('\\'));
+            main_path = main_path.Remove(main_path.LastIndexOf(Path.DirectorySeparatorChar));
 
             ReadFile(null, read_start_lbl_name);
             AllCheckSngDef();
@@ -162,7 +162,7 @@ namespace StmParser
         internal static string CombinePaths(string p1, string p2)
         {
             string res = "";
-            while (p2.StartsWith("..\\"))
+            while (p2.StartsWith(".." + Path.DirectorySeparatorChar))
             {
                 p1 = Path.GetDirectoryName(p1);
                 p2 = p2.Remove(0, 3);
@@ -177,18 +177,18 @@ namespace StmParser
             string res = "";
             StringBuilder sb_res = new StringBuilder();
 
-            var ss1 = p1.Split('\\');
-            var ss2 = p2.Split('\\');
+            var ss1 = p1.Split(Path.DirectorySeparatorChar);
+            var ss2 = p2.Split(Path.DirectorySeparatorChar);
             var len = ss1.ZipTuple(ss2).TakeWhile(a => a.Item1 == a.Item2).Count();
             for (int i = 1; i <= ss1.Length - len; i++)
             {
-                sb_res.Append("..\\");
+                sb_res.Append("..").Append(Path.DirectorySeparatorChar);
             }
             string t = "";
             foreach (var s in ss2.Skip(len))
             {
                 t = s;
-                sb_res.Append(t).Append('\\');
+                sb_res.Append(t).Append(Path.DirectorySeparatorChar);
             }
 
             sb_res.Length--;
@@ -218,7 +218,7 @@ namespace StmParser
         public void AllCheckSngDef()
         {
             foreach (var bl in Blocks.Values)
-                foreach (var stm in bl.stms)
+                foreach (var stm in bl.EnumrNextStms().Where(a => a != null))
                     stm.CheckSngDef();
         }
 
@@ -256,7 +256,7 @@ namespace StmParser
             bool b = true, c = true, forcesngcomp = false;
             List<StmBlockRef> oldfrefs = new List<StmBlockRef>();
             foreach (var a in Blocks.Values)
-                foreach (var s in a.stms)
+                foreach (var s in a.EnumrNextStms().Where(d => d != null))
                     foreach (var e in s.GetAllExprs())
                     {
                         ReplaceAllConstsFor(e);
@@ -326,6 +326,8 @@ namespace StmParser
                 foreach (var bl in Blocks.Values)
                 {
                     var bl_varassgns = bl.stms.Select(a => a as ExprStm).Where(a => !(a == null)).ToList();
+                    var next_free = bl.next != null && bl.next.next != bl.next && !(bl.stms.LastOrDefault() is ICallOper) && oldfrefs.Count == 0 &&
+                        !Blocks.Values.SelectMany(a => a.GetAllFRefs()).Any(a => ((StaticStmBlockRef)a).bl == bl.next);
                     foreach (var stm in bl_varassgns)
                     {
                         var vname = stm.vname;
@@ -352,9 +354,9 @@ namespace StmParser
                             unoptimized = cstm;
                         }
 
-                        bool exit_found = false;
-                        if (bl.next == null)exit_found = bl.stms.LastOrDefault() is IJumpCallOper;
-                        else
+                        bool exit_found = bl.stms.LastOrDefault() is ICallOper;
+                        if (bl.next == null)exit_found = !unref_blocks.Contains(bl);
+                        else if (!exit_found)
                         {
                             var bl_ns = new HashSet<StmBase>(bl.stms);
                             foreach (var s in bl.next.EnumrNextStms())
@@ -374,15 +376,8 @@ namespace StmParser
                                 {
                                     bl.stms.Remove(stm); b = true;
                                 }
-                                else
-                                    for (int i = bl.stms.IndexOf(stm); i != start_pos - 1;) 
-                                    {
-                                        bl.stms.Insert(start_pos, stm);
-                                        bl.stms.RemoveAt(i);
-                                        break;
-                                    }
                             }
-                            else if (bl.next.next != bl.next)
+                            else if (next_free)
                             {
                                 bl.stms.Remove(stm); bl.next.stms.Insert(0, stm);
                                 b = true;
@@ -394,15 +389,10 @@ namespace StmParser
                             foreach (var use in unoptimized_uses)
                                 use.Item2.ReplaceVar(stm.vname, stm.e);
                             if (start_pos != -1)
-                                for (int i = bl.stms.IndexOf(stm); i != start_pos - 1;) 
-                                {
-                                    bl.stms.Insert(start_pos, stm);
-                                    bl.stms.RemoveAt(i);
-                                    break;
-                                }
+                                continue;
                             else if (exit_found)
                             {
-                                if (bl.next.next != bl.next)
+                                if (next_free)
                                 {
                                     bl.stms.Remove(stm); bl.next.stms.Insert(0, stm);
                                     b = true;
@@ -497,7 +487,7 @@ namespace StmParser
 
             BinaryWriter bw = new BinaryWriter(str);
 
-            string sstt = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf('\\') + 1);
+            string sstt = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             bw.Write(sstt.Contains("#") ? sstt.Remove(sstt.IndexOf('#')) : sstt);
             bw.Write(start_pos_def);
 
@@ -555,7 +545,7 @@ namespace StmParser
         public void Load(string main_path, BinaryReader br)
         {
             string old_main_path = br.ReadString();
-            string new_main_path = main_path.Split(new char[] { '\\' }).Last();
+            string new_main_path = main_path.Split(new char[] { Path.DirectorySeparatorChar }).Last();
 
             main_path = Path.GetDirectoryName(main_path);
 
@@ -568,9 +558,9 @@ namespace StmParser
                 byte type = br.ReadByte();
                 switch (type)
                 {
-                    case 1: SngDefConsts.Add(s1, null); break; // null
-                    case 2: SngDefConsts.Add(s1, br.ReadString()); break; // string
-                    case 3: SngDefConsts.Add(s1, br.ReadDouble()); break; // double
+                    case 1: SngDefConsts[s1] = null; break; // null
+                    case 2: SngDefConsts[s1] = br.ReadString(); break; // string
+                    case 3: SngDefConsts[s1] = br.ReadDouble(); break; // double
                 }
             }
 

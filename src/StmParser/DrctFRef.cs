@@ -15,7 +15,7 @@ namespace StmParser
                 {
                     throw new ConstExprExpectedException(txt, e);
                 }
-                bl.scr.ReadFile(null, StmBase.ObjToStr(e.GetRes()));
+                bl.scr.ReadFile(null, System.IO.Path.GetFullPath(Script.CombinePaths(System.IO.Path.GetDirectoryName(bl.fname), StmBase.ObjToStr(e.GetRes()))));
             }
         }
     }

@@ -61,6 +61,7 @@ namespace StmParser
                 }
                 val = oev.GetRes();
                 isnum = val is double;
+                acct = VarAccessT.init_only;
             }
             else
             {

@@ -153,7 +153,7 @@ namespace Test
                 
                 var exec_params = new MiscData.ExecParams() { SupprIO = true };
                 
-                CompiledScript = new Script(ParentTester.curr_dir+"\\"+ParentTester.main_fname, exec_params);
+                CompiledScript = new Script(ParentTester.curr_dir+Path.DirectorySeparatorChar+ParentTester.main_fname, exec_params);
             }
             
             public void OptimizeScript()
@@ -211,7 +211,7 @@ namespace Test
             {
                 curr_dir = test_dir;
                 
-                sfn = curr_dir + @"\0.sactd";
+                sfn = curr_dir + Path.DirectorySeparatorChar + "0.sactd";
                 var no_settings = !File.Exists(sfn);
                 if (no_settings)
                 {
@@ -346,7 +346,7 @@ namespace Test
                     }
                     else if (e != this.exp_opt_code)
                     {
-                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}\\{this.main_fname}").Trim('\n')}\n\n\nexp:\n{this.exp_opt_code}\n\n\ngot:\n{e}\n\n\nUpdate expected code?","Wrong code", MessageBoxButtons.YesNoCancel))
+                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}{Path.DirectorySeparatorChar}{this.main_fname}").Trim('\n')}\n\n\nexp:\n{this.exp_opt_code}\n\n\ngot:\n{e}\n\n\nUpdate expected code?","Wrong code", MessageBoxButtons.YesNoCancel))
                         {
                             case DialogResult.Yes:
                             File.AppendAllText(sfn, $"\n #ExpOptCode\n{e}\n");
@@ -366,7 +366,7 @@ namespace Test
                     e = (sctd_vars.CompiledScript.ToString()).Replace("#", "\\#").TrimEnd('\n');
                     if (e != this.exp_opt_code)
                     {
-                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}\\{this.main_fname}").Trim('\n')}\n\n\nexp:\n{this.exp_opt_code}\n\n\ngot:\n{e}\n","Wrong code after optimizing", MessageBoxButtons.OKCancel))
+                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}{Path.DirectorySeparatorChar}{this.main_fname}").Trim('\n')}\n\n\nexp:\n{this.exp_opt_code}\n\n\ngot:\n{e}\n","Wrong code after optimizing", MessageBoxButtons.OKCancel))
                         {
                             case DialogResult.Cancel:
                             PABCSystem.PABCSystem.Halt();
@@ -501,7 +501,7 @@ namespace Test
                     
                     if (this.exp_comp_err == null)
                     {
-                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}\\{this.main_fname}").Trim('\n')}\n\n\ncode:\n{this.exp_opt_code}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Unexpected Exception", MessageBoxButtons.YesNoCancel))
+                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}{Path.DirectorySeparatorChar}{this.main_fname}").Trim('\n')}\n\n\ncode:\n{this.exp_opt_code}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Unexpected Exception", MessageBoxButtons.YesNoCancel))
                         {
                             case DialogResult.Yes:
                             File.AppendAllText(sfn, $"\n #ExpCompErr\n{err_msg}\n");
@@ -520,7 +520,7 @@ namespace Test
                     }
                     else if (this.exp_comp_err != err_msg)
                     {
-                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}\\{this.main_fname}").Trim('\n')}\n\n\ncode:\n{this.exp_opt_code}\n\n\nexp:\n{this.exp_comp_err}\n\n\ngot:\n{err_msg}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Wrong error text", MessageBoxButtons.YesNoCancel))
+                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}{Path.DirectorySeparatorChar}{this.main_fname}").Trim('\n')}\n\n\ncode:\n{this.exp_opt_code}\n\n\nexp:\n{this.exp_comp_err}\n\n\ngot:\n{err_msg}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Wrong error text", MessageBoxButtons.YesNoCancel))
                         {
                             case DialogResult.Yes:
                             File.AppendAllText(sfn, $"\n #ExpCompErr\n{err_msg}\n");
@@ -552,7 +552,7 @@ namespace Test
             
             internal void Test()
             {
-                Test(@"TestSuite\TestComp");
+                Test(Path.Combine("TestSuite", "TestComp"));
             }
             
             internal override void Test(string dir)
@@ -613,7 +613,7 @@ namespace Test
                 
                 if (this.ExecOwner.exp_exec_err == null)
                 {
-                    switch(MessageBox.Show($"{this.ExecOwner.curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{this.ExecOwner.curr_dir}\\{this.ExecOwner.main_fname}").Trim('\n')}\n\n\ncode:\n{this.ExecOwner.exp_opt_code}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Unexpected Exception when executing", MessageBoxButtons.YesNoCancel))
+                    switch(MessageBox.Show($"{this.ExecOwner.curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{this.ExecOwner.curr_dir}{Path.DirectorySeparatorChar}{this.ExecOwner.main_fname}").Trim('\n')}\n\n\ncode:\n{this.ExecOwner.exp_opt_code}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Unexpected Exception when executing", MessageBoxButtons.YesNoCancel))
                     {
                         case DialogResult.Yes:
                         File.AppendAllText(ExecOwner.sfn, $"\n #ExpExecErr\n{err_msg}\n");
@@ -632,7 +632,7 @@ namespace Test
                 }
                 else if (this.ExecOwner.exp_exec_err != err_msg)
                 {
-                    switch(MessageBox.Show($"{this.ExecOwner.curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{this.ExecOwner.curr_dir}\\{this.ExecOwner.main_fname}").Trim('\n')}\n\n\ncode:\n{this.ExecOwner.exp_opt_code}\n\n\nexp:\n{this.ExecOwner.exp_exec_err}\n\n\ngot:\n{err_msg}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Wrong error text", MessageBoxButtons.YesNoCancel))
+                    switch(MessageBox.Show($"{this.ExecOwner.curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{this.ExecOwner.curr_dir}{Path.DirectorySeparatorChar}{this.ExecOwner.main_fname}").Trim('\n')}\n\n\ncode:\n{this.ExecOwner.exp_opt_code}\n\n\nexp:\n{this.ExecOwner.exp_exec_err}\n\n\ngot:\n{err_msg}\n\n\nerror:\n{e}\n\n\nAdd this to expected errors?","Wrong error text", MessageBoxButtons.YesNoCancel))
                     {
                         case DialogResult.Yes:
                         File.AppendAllText(ExecOwner.sfn, $"\n #ExpExecErr\n{err_msg}\n");
@@ -750,7 +750,7 @@ namespace Test
                     }
                     else if (e != this.exp_otp)
                     {
-                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}\\{this.main_fname}").Trim('\n')}\n\n\ncode:\n{this.exp_opt_code}\n\n\nexp:\n{this.exp_otp}\n\n\ngot:\n{e}\n\n\nUpdate expected output?","Wrong output", MessageBoxButtons.YesNoCancel))
+                        switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}{Path.DirectorySeparatorChar}{this.main_fname}").Trim('\n')}\n\n\ncode:\n{this.exp_opt_code}\n\n\nexp:\n{this.exp_otp}\n\n\ngot:\n{e}\n\n\nUpdate expected output?","Wrong output", MessageBoxButtons.YesNoCancel))
                         {
                             case DialogResult.Yes:
                             File.AppendAllText(sfn, $"\n #ExpOtp\n{e}\n");
@@ -781,7 +781,7 @@ namespace Test
             
             internal void Test()
             {
-                Test(@"TestSuite\TestExec");
+                Test(Path.Combine("TestSuite", "TestExec"));
             }
                 
             internal override void Test(string dir)
