@@ -639,9 +639,9 @@ namespace StmParser
             LoadedFiles = new HashSet<string>();
 
             Blocks = new Dictionary<string, StmBlock>();
-            SngDefConsts = new Dictionary<string, object>();
-            SngDefNums = new Dictionary<string, Tuple<bool, string>>();
-            SngDefStrs = new Dictionary<string, Tuple<bool, string>>();
+            SngDefConsts = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            SngDefNums = new Dictionary<string, Tuple<bool, string>>(StringComparer.OrdinalIgnoreCase);
+            SngDefStrs = new Dictionary<string, Tuple<bool, string>>(StringComparer.OrdinalIgnoreCase);
         }
 
         protected internal string BaseDirectory

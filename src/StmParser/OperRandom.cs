@@ -15,7 +15,7 @@ namespace StmParser
             {
                 throw new InsufficientStmParamCount(sb.scr, 2, par);
             }
-            this.vname = par[1];
+            this.vname = par[1].ToLower();
         }
 
         protected internal OperRandom()
