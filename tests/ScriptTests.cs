@@ -40,7 +40,8 @@ public class ScriptTests
     [InlineData("i=0|#loop|Output i|i=i+1|CallIf i < 3 \"#loop\" \"#end\"|Return|#end|Output \"end\"|Return", "0|1|2|end|%stoped")]
     [InlineData("Call \"#set\"|Output x|Halt|#set|x=7|Return", "7|%halted|%stoped")]
     [InlineData("Random y|x=y|y=5|CallIf x = 5 \"#bad\" \"#good\"|Halt|#bad|Output \"bad\"|Return|#good|Output \"good\"|Return", "good|%halted|%stoped")]
-    [InlineData("x=y|y=5|Output x|Output y", "|5|%stoped")]
+    [InlineData("Random r|v=r*0|x=v+1|Output v|v=5|Output x", "0|1|%stoped")]
+    [InlineData("x=5|Call \"#show\"|x=1|Output x|#show|Output x|Return", "5|1|1|%stoped")]
     public void ExamplesRunAsWrittenAndStayOptimized(string main, string expected)
     {
         var s = Compile(Dir("Main.sac", main));
