@@ -100,6 +100,6 @@ namespace StmParser
 
     public class NotIntegerValueException : Exception
     {
-        public NotIntegerValueException(Script scr, double n) : base($"{n} is not a whole number") { }
+        public NotIntegerValueException(Script scr, double n) : base($"{n.ToString(Script.NumberFormat)} is not a whole number") { }
     }
 }

@@ -8,7 +8,6 @@ namespace Test
     
     public static class Program
     {
-        // runs work on a thread of its own; true when it was aborted after ms; rethrows what work throws
         public static bool TimedExecute(dt work, int ms)
         {
             var done = false;
