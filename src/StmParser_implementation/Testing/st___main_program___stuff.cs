@@ -801,7 +801,7 @@ namespace Test
                     
                     var s = s_.TemplatedCompile();
                     
-                    s_.TemplatedExecute(s);
+                    if (s != null) s_.TemplatedExecute(s);
                 }
                 catch (TesterException e)
                 {
