@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using ExprParser_implementation______;
 
 namespace ExprParser
 {
@@ -388,11 +387,6 @@ namespace ExprParser
             return main.ToString();
         }
     }
-}
-
-namespace ExprParser_implementation______
-{
-    using ExprParser;
 
     internal sealed class ExprReader
     {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ExprParser;
-using ExprParser_implementation______;
 
 namespace StmParser
 {

@@ -2,7 +2,7 @@ using System;
 
 using ExprParser;
 
-namespace StmParser_implementation______
+namespace StmParser
 {
     public class StatementRewriter
     {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace StmParser_implementation______
+namespace StmParser
 {
     public class ExprStmFilter
     {
@@ -14,9 +14,7 @@ namespace StmParser_implementation______
             return res;
         }
     }
-}
-namespace StmParser
-{
+
     public class StmOptimizer
     {
         public HashSet<string> NumVarNames;
@@ -36,9 +34,7 @@ namespace StmParser
             return res;
         }
     }
-}
-namespace StmParser
-{
+
     public class FinalStmOptimizer
     {
         public HashSet<string> NumVarNames;
