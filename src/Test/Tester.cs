@@ -117,7 +117,7 @@ namespace Test
         {
             public TestDirectoryInfo Info;
             
-            public Tester temp;
+            public Tester tester;
             
             public void InitRunner() 
 {                
@@ -125,7 +125,7 @@ namespace Test
             
             public void RunTest()
             {
-                temp.Test(Info.dir);
+                tester.Test(Info.dir);
                 
                 lock(Info.Counter.done_lock)
                 {
@@ -158,7 +158,7 @@ namespace Test
             
             public void OptimizeScript()
             {
-                for (int i = 1, step = 10; i <= step; i++)
+                for (int i = 1; i <= 10; i++)
                 {
                     CompiledScript.Optimize();
                 }
@@ -233,7 +233,7 @@ namespace Test
                         var runner = new TestRunner()
                         {
                             Info = dir_info,
-                            temp = Copy()
+                            tester = Copy()
                         };
                         
                         threads_cnt += 1;
@@ -298,9 +298,7 @@ namespace Test
             
             internal virtual Dictionary<string, string> LoadSettings()
             {
-                var temp_file = this;
-                
-                var settings = temp_file.GetSettingsDict();
+                var settings = GetSettingsDict();
                 
                 if (!settings.TryGetValue("#MainFName", out main_fname))
                 {
@@ -325,19 +323,17 @@ namespace Test
             // returns opt Script
                 Script s = null;
                 
-                Action<Exception> Exception = HandleCompileError;
-                
                 try
                 {
-                    var sctd_vars = new ScriptCompiler()
+                    var compiler = new ScriptCompiler()
                     {
                         ParentTester = this
                     };
                     
-                    if (Program.TimedExecute((dt) (() => sctd_vars.CompileScript()), TimeToComp))
+                    if (Program.TimedExecute(() => compiler.CompileScript(), TimeToComp))
                     {throw new TesterException($"{curr_dir}: Error, compiling took too long!\n");}
                     
-                    var e = (sctd_vars.CompiledScript.ToString()).Replace("#", "\\#").TrimEnd('\n');
+                    var e = (compiler.CompiledScript.ToString()).Replace("#", "\\#").TrimEnd('\n');
                     if (this.exp_opt_code == null)
                     {
                         File.AppendAllText(sfn, $"\n #ExpOptCode\n{e}\n");
@@ -360,10 +356,10 @@ namespace Test
                         }
                     }
                     
-                    if (Program.TimedExecute((dt) (() => sctd_vars.OptimizeScript()), TimeToComp))
+                    if (Program.TimedExecute(() => compiler.OptimizeScript(), TimeToComp))
                     {throw new TesterException($"{curr_dir}: Error, optimizing took too long!\n");}
                     
-                    e = (sctd_vars.CompiledScript.ToString()).Replace("#", "\\#").TrimEnd('\n');
+                    e = (compiler.CompiledScript.ToString()).Replace("#", "\\#").TrimEnd('\n');
                     if (e != this.exp_opt_code)
                     {
                         switch(MessageBox.Show($"{curr_dir}:\n\nsrc:\n{PABCSystem.PABCSystem.ReadAllText($"{curr_dir}{Path.DirectorySeparatorChar}{this.main_fname}").Trim('\n')}\n\n\nexp:\n{this.exp_opt_code}\n\n\ngot:\n{e}\n","Wrong code after optimizing", MessageBoxButtons.OKCancel))
@@ -375,7 +371,7 @@ namespace Test
                     }
                     
                     
-                    s = sctd_vars.CompiledScript;
+                    s = compiler.CompiledScript;
                     
                     if (this.exp_comp_err != null)
                     {
@@ -388,7 +384,7 @@ namespace Test
                 }
                 catch (Exception e)
                 {
-                    Exception(e);
+                    HandleCompileError(e);
                 }
                 
                 return s;
@@ -424,19 +420,6 @@ namespace Test
                 }
             }
             
-            public string TestDirectory
-            {
-                get
-                {
-                    return curr_dir;
-                }
-                
-                set
-                {
-                    curr_dir = value;
-                }
-            }
-            
             public string ExpectedOptCode
             {
                 get
@@ -447,19 +430,6 @@ namespace Test
                 set
                 {
                     exp_opt_code = value;
-                }
-            }
-            
-            public string SettingsFilePath
-            {
-                get
-                {
-                    return sfn;
-                }
-                
-                set
-                {
-                    sfn = value;
                 }
             }
             
@@ -546,8 +516,7 @@ namespace Test
             
             internal override Tester Copy()
             {
-                Tester temp = new CompTester();
-                return temp;
+                return new CompTester();
             }
             
             internal void Test()
@@ -667,9 +636,8 @@ namespace Test
             
             public void RecordStopped(){OutputBuffer.Append("%stoped\n");}
             public void RecordSuspended(){OutputBuffer.Append("%susp_called\n");}
-            public void RecordOutput(string message_)
+            public void RecordOutput(string message)
             {
-                var message = message_;
                 OutputBuffer.Append(message);
                 OutputBuffer.Append('\n');
             }
@@ -699,8 +667,7 @@ namespace Test
             
             internal override Tester Copy()
             {
-                Tester temp = new ExecTester();
-                return temp;
+                return new ExecTester();
             }
             
             internal override Dictionary<string, string> LoadSettings()
@@ -722,27 +689,26 @@ namespace Test
             
             internal void TemplatedExecute(Script s)
             {
-                var exed_vars = new ExecutionErrorHandler(s) { ExecOwner = this };
-                Action<Exception> Exception = e => { exed_vars.HandleExecError(e); };
+                var err_handler = new ExecutionErrorHandler(s) { ExecOwner = this };
                 
                 try
                 {
-                    var ee_vars = new OutputRecorder()
+                    var recorder = new OutputRecorder()
                     {
-                        Handler = exed_vars,
+                        Handler = err_handler,
                         OutputBuffer = new System.Text.StringBuilder(),
                     }
                     ;
                     
-                    ee_vars.Handler.ScriptToRun.Output = ee_vars.RecordOutput;
-                    ee_vars.Handler.ScriptToRun.susp_called = ee_vars.RecordSuspended;
-                    ee_vars.Handler.ScriptToRun.stoped = ee_vars.RecordStopped;
+                    recorder.Handler.ScriptToRun.Output = recorder.RecordOutput;
+                    recorder.Handler.ScriptToRun.susp_called = recorder.RecordSuspended;
+                    recorder.Handler.ScriptToRun.stoped = recorder.RecordStopped;
                     
-                    if (Program.TimedExecute((dt) (() => ee_vars.ExecuteScript()), TimeToExec))
-                    {ee_vars.OutputBuffer.Append("%aborted\n");}
+                    if (Program.TimedExecute(() => recorder.ExecuteScript(), TimeToExec))
+                    {recorder.OutputBuffer.Append("%aborted\n");}
                     
                     
-                    var e = (ee_vars.OutputBuffer.ToString()).TrimEnd('\n');
+                    var e = (recorder.OutputBuffer.ToString()).TrimEnd('\n');
                     if (this.exp_otp == null)
                     {
                         File.AppendAllText(sfn, $"\n #ExpOtp\n{e}\n");
@@ -775,7 +741,7 @@ namespace Test
                 }
                 catch (Exception e)
                 {
-                    Exception(e);
+                    err_handler.HandleExecError(e);
                 }
             }
             
@@ -842,4 +808,4 @@ namespace Test
                 }
             }
         }
-};
+}
