@@ -105,10 +105,9 @@ namespace StmParser
 
         public StmBase Simplify(OptExprWrapper ne1, OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase, StmBase> optf)
         {
-            var self = this;
             if (ne1.GetMain() is IOptLiteralExpr && ne2.GetMain() is IOptLiteralExpr)
             {
-                return optf(new OperCall(self.comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2,
+                return optf(new OperCall(comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2,
                     this.bl));
             }
             else if (LeftExpr == ne1 && RightExpr == ne2 && CalledBlock1 == nCalledBlock1 && CalledBlock2 == nCalledBlock2)
@@ -157,9 +156,9 @@ namespace StmParser
                 LeftExpr = OptExprWrapper.Load(br),
                 compr = br.ReadByte() switch
                 {
-                    1 => comprT.equ,
-                    2 => comprT.less,
-                    3 => comprT.more,
+                    (byte)comprT.equ => comprT.equ,
+                    (byte)comprT.less => comprT.less,
+                    (byte)comprT.more => comprT.more,
                     var b => throw new InvalidComprTException(b)
                 },
                 RightExpr = OptExprWrapper.Load(br),
@@ -175,11 +174,10 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var self = this;
             ec.Push(bl.next);
-            object o1 = self.LeftExpr.Calc(ec.nvs, ec.svs);
-            object o2 = self.RightExpr.Calc(ec.nvs, ec.svs);
-            ec.next = self.comp_obj(o1, o2) ? CalledBlock1.GetBlock(ec.curr) : CalledBlock2.GetBlock(ec.curr);
+            object o1 = LeftExpr.Calc(ec.nvs, ec.svs);
+            object o2 = RightExpr.Calc(ec.nvs, ec.svs);
+            ec.next = comp_obj(o1, o2) ? CalledBlock1.GetBlock(ec.curr) : CalledBlock2.GetBlock(ec.curr);
         }
 
         public string GetComprStr()
@@ -205,9 +203,8 @@ namespace StmParser
 
         public override string ToString()
         {
-            var self = this;
             string res = "";
-            res = $"CallIf {LeftExpr} {self.GetComprStr()} {RightExpr} {CalledBlock1} {CalledBlock2}";
+            res = $"CallIf {LeftExpr} {GetComprStr()} {RightExpr} {CalledBlock1} {CalledBlock2}";
             return res;
         }
     }

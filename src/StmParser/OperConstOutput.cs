@@ -45,8 +45,7 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var self = this;
-            if (ec.scr.Output != null) { ec.scr.Output(self.OutputText); }
+            if (ec.scr.Output != null) { ec.scr.Output(OutputText); }
         }
 
         public override string ToString()

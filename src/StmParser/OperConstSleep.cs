@@ -45,8 +45,7 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var self = this;
-            Sleep(self.Milliseconds);
+            Sleep(Milliseconds);
         }
 
         public override string ToString()

@@ -83,8 +83,7 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var self = this;
-            if (ec.scr.Output != null) { ec.scr.Output(self.OutputValue.res); }
+            if (ec.scr.Output != null) { ec.scr.Output(OutputValue.res); }
         }
 
         public override string ToString()

@@ -78,8 +78,7 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var self = this;
-            ec.SetVar(self.vname, Random());
+            ec.SetVar(vname, Random());
         }
 
         public override string ToString()

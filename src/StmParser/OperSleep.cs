@@ -88,8 +88,7 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var self = this;
-            int l = NumToInt(null, self.Duration.res);
+            int l = NumToInt(null, Duration.res);
             if (l < 0)
             {
                 throw new InvalidSleepLengthException(ec.scr, l);

@@ -4,13 +4,12 @@ namespace StmParser
 {
     public class ExprStmFilter
     {
-        public StmParser.ExprStm ExprStatement;
+        public ExprStm ExprStatement;
 
-        public bool IsNotExprStatement(StmParser.StmBase a)
+        public bool IsNotExprStatement(StmBase a)
         {
             bool res;
-            var q = a;
-            res = q != ExprStatement;
+            res = a != ExprStatement;
             return res;
         }
     }
@@ -29,8 +28,7 @@ namespace StmParser
         public StmBase OptimizeStm(StmBase a)
         {
             StmBase res;
-            var q = a;
-            res = q.Optimize(NumVarNames, StrVarNames);
+            res = a.Optimize(NumVarNames, StrVarNames);
             return res;
         }
     }
@@ -51,8 +49,7 @@ namespace StmParser
         public StmBase FinalOptimizeStm(StmBase a)
         {
             StmBase res;
-            var q = a;
-            res = q.FinalOptimize(NumVarNames, StrVarNames, OwnedVarNames);
+            res = a.FinalOptimize(NumVarNames, StrVarNames, OwnedVarNames);
             return res;
         }
     }
