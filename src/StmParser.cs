@@ -184,11 +184,9 @@ namespace StmParser
             {
                 sb_res.Append("..").Append(Path.DirectorySeparatorChar);
             }
-            string t = "";
             foreach (var s in ss2.Skip(len))
             {
-                t = s;
-                sb_res.Append(t).Append(Path.DirectorySeparatorChar);
+                sb_res.Append(s).Append(Path.DirectorySeparatorChar);
             }
 
             sb_res.Length--;
@@ -224,8 +222,6 @@ namespace StmParser
 
         public void CheckCanOverride(string vname, string fname)
         {
-            bool b = true;
-
             if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(null);
 
             Tuple<bool, string> t;
@@ -233,7 +229,7 @@ namespace StmParser
             else if (SngDefStrs.ContainsKey(vname)) t = SngDefStrs[vname];
             else return;
 
-            if (t.Item1 && b & t.Item2 != fname) throw new CannotOverrideReadonlyException(null);
+            if (t.Item1 && t.Item2 != fname) throw new CannotOverrideReadonlyException(null);
         }
 
         public void ReplaceAllConstsFor(ExprParser.OptExprWrapper oe)
@@ -403,7 +399,7 @@ namespace StmParser
                                 bl.stms.Remove(stm); b = true;
                             }
                         }
-                        else if (unoptimized_uses.Count == 1 && start_pos == -1 && true && unref_blocks.Contains(bl) && !exit_found)
+                        else if (unoptimized_uses.Count == 1 && start_pos == -1 && unref_blocks.Contains(bl) && !exit_found)
                         {
                             bl.stms.Remove(stm);
                             unoptimized_uses[0].Item2.ReplaceVar(stm.vname, stm.e);
@@ -495,14 +491,8 @@ namespace StmParser
             foreach (var kvp in SngDefConsts)
             {
                 bw.Write(kvp.Key);
-                string s_2 = "";
-                bool b = false;
-                if (kvp.Value is string) { b = true; s_2 = (string)kvp.Value; }
-                if (b) { bw.Write((byte)2); bw.Write(s_2); continue; }
-                bool b_ = false;
-                double d_2 = 0;
-                if (kvp.Value is double) { b_ = true; d_2 = (double)kvp.Value; }
-                if (b_) { bw.Write((byte)3); bw.Write(d_2); continue; }
+                if (kvp.Value is string s) { bw.Write((byte)2); bw.Write(s); continue; }
+                if (kvp.Value is double d) { bw.Write((byte)3); bw.Write(d); continue; }
                 bw.Write((byte)1);
             }
 
@@ -649,13 +639,5 @@ namespace StmParser
             get { return main_path; }
             set { main_path = value; }
         }
-
-        public string BaseDirectoryPath
-        {
-            get { return main_path; }
-            set { main_path = value; }
-        }
-
-        public static char[] FirstSplitChars = null, SecondSplitChars = null, ThirdSplitChars = null, FourthSplitChars = null, FifthSplitChars = null, SixthSplitChars = null, SeventhSplitChars = null, EighthSplitChars = null, NinthSplitChars = null;
     }
 }
